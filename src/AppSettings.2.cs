@@ -15,4 +15,4 @@ public enum UpdateStatus { UpToDate = 0, Available = 1, Required = 2 }
 /// </summary>
 public enum BufferMode { LowLatency = 0, Normal = 1, Large = 2 }
 
-public enum LiveFormat { Ts = 0, Hls = 1 }
+public enum LiveFormat { Ts = 0, Hls = 1, Auto = 2 }

@@ -43,3 +43,31 @@ public sealed class AppSettings
     /// </summary>
     public AppSettings Copy() => JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(this))!;
 }
+
+/// <summary>The per-user data folder, LocalApplicationData/SyriMex, created on first use.</summary>
+public static class AppPaths
+{
+    public static string Root
+    {
+        get
+        {
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyriMex");
+            Directory.CreateDirectory(root);
+            return root;
+        }
+    }
+
+    public static string File(string name) => Path.Combine(Root, name);
+}
+
+/// <summary>Build-wide settings: the version the app reports, the site it talks to, and whether the
+/// licence is enforced (always).</summary>
+public static class AppConfig
+{
+    public const string Version = "0.2";
+
+    /// <summary>SYRIMEX_SITE when set, else the maker's site.</summary>
+    public static Uri SiteUrl { get; } = new(Environment.GetEnvironmentVariable("SYRIMEX_SITE") is { Length: > 0 } site ? site : "https://syrimex.example/");
+
+    public static bool LicenceEnforced => true;
+}

@@ -37,7 +37,7 @@ public static class EpgParser
             Description: Decode(Json.Str(Json.Prop(o, "description"))),
             Start: DateTimeOffset.FromUnixTimeSeconds(start.Value),
             End: DateTimeOffset.FromUnixTimeSeconds(stop.Value),
-            StartText: startText,
+            ServerStart: startText,
             HasArchive: Json.Flag(Json.Prop(o, "has_archive")));
     }
 

@@ -36,7 +36,7 @@ public sealed class LibrarySync
     /// </summary>
     public async Task<Result?> Sync(Account account, CancellationToken ct = default)
     {
-        if (account.Kind != SectionKind.Cloud || auth() is null)
+        if (account.RemoteId is null || auth() is null)
             return null;
         // Zero timeout: a second caller returns at once instead of queuing behind the running
         // sync.

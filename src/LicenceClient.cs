@@ -10,6 +10,12 @@ public sealed class LicenceHttpException : Exception
 {
     public int Code { get; }
     public JsonObject? Body { get; }
+
+    public LicenceHttpException(int code, JsonObject? body) : base($"HTTP {code}")
+    {
+        Code = code;
+        Body = body;
+    }
 }
 
 /// <summary>Atomically stored, non-secret licence state.</summary>

@@ -132,11 +132,11 @@ public sealed class XtreamClient
             Name: Json.Str(Json.Prop(o, "name")) ?? $"#{id}",
             Image: image,
             Ext: Json.Str(Json.Prop(o, "container_extension")),
-            Categories: string.Join('|', categories),
-            Catchup: Json.Flag(Json.Prop(o, "tv_archive")),
+            CategoryIds: string.Join('|', categories),
+            HasArchive: Json.Flag(Json.Prop(o, "tv_archive")),
             // The list's "rating" is not always there — some panels only send rating_5based.
             Rating: Json.Str(Json.Prop(o, "rating")) ?? Json.Str(Json.Prop(o, "rating_5based")),
-            ReleaseYear: Json.Str(Json.Prop(o, "year")) ?? Json.Str(Json.Prop(o, "releaseDate")) ?? Json.Str(Json.Prop(o, "release_date")),
+            Year: Json.Str(Json.Prop(o, "year")) ?? Json.Str(Json.Prop(o, "releaseDate")) ?? Json.Str(Json.Prop(o, "release_date")),
             Added: Json.Long(Json.Prop(o, "added")) ?? Json.Long(Json.Prop(o, "last_modified")) ?? 0);
     }
 
