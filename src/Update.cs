@@ -75,6 +75,28 @@ public sealed class UpdateChecker(HttpClient http, int currentCode, string? issu
     private readonly Func<DateTimeOffset> clock = clock ?? (() => DateTimeOffset.UtcNow);
     public int CurrentCode => currentCode;
 
+    /// <summary>Fetches the signed manifest and says where this build stands: Required below its
+    /// minimum, Available below its latest, else UpToDate. Null when the fetch fails or the manifest
+    /// is rejected.</summary>
+    public async Task<(UpdateStatus Status, UpdateManifest Manifest)?> Check(Uri manifest, CancellationToken ct = default)
+    {
+        try
+        {
+            using var response = await http.GetAsync(manifest, ct);
+            if (!response.IsSuccessStatusCode) throw new UpdateException($"HTTP {(int)response.StatusCode}");
+            var m = UpdateManifest.Verify((await response.Content.ReadAsStringAsync(ct)).Trim(), issuer, clock())
+                ?? throw new UpdateException("manifest rejected");
+            var status = currentCode < m.MinimumCode ? UpdateStatus.Required
+                : currentCode < m.LatestCode ? UpdateStatus.Available : UpdateStatus.UpToDate;
+            return (status, m);
+        }
+        catch (Exception e) when (e is UpdateException or HttpRequestException or TaskCanceledException)
+        {
+            SyriMexLog.W("update", "check failed: " + (e is UpdateException x ? x.Message : e.GetType().Name));
+            return null;
+        }
+    }
+
     /// To <dir>/SyriMex-Setup-<latest>.exe. The caller launches it and exits; we don't.
     public async Task<string> Download(UpdateManifest m, string dir, IProgress<int>? progress = null,
         CancellationToken ct = default)
