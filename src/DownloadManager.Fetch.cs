@@ -33,8 +33,7 @@ public sealed partial class DownloadManager
         Changed?.Invoke();
         try
         {
-            var part = PathOf(r) + ".part";
-            long offset = r.FileName.Length > 0 && File.Exists(part) ? new FileInfo(part).Length : 0;
+            long offset = r.FileName.Length > 0 && File.Exists(PathOf(r) + ".part") ? new FileInfo(PathOf(r) + ".part").Length : 0;
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -47,8 +46,8 @@ public sealed partial class DownloadManager
                 var ext = ExtOf(response.RequestMessage?.RequestUri?.ToString() ?? url);
                 lock (gate) r.FileName = UniqueFileName(r.Title, SafeExt(ext.Length > 0 ? ext : r.Ext));
                 Save();
-                part = PathOf(r) + ".part";
             }
+            var part = PathOf(r) + ".part";
             Directory.CreateDirectory(Folder);
             lock (gate)
             {
