@@ -23,7 +23,7 @@ public static class Names
     // Метка качества — только в хвосте: «- 4K|3D», «WEB-DL 2160p.pro».
     // Посреди названия («4K UHD - Интерстеллар») не трогаем.
     static readonly Regex Quality = new(
-        @"(?i)\s*(?:-\s*)?\b(4K|UHD|HDR|HEVC|H265)\b\s*(?=-|$)",
+        @"(?i)\s*(?:-\s*)?\b(4K|UHD|HDR|HEVC|H265)\b\s*$",
         RegexOptions.Compiled);
     static readonly Regex Noise = new(@"[⏺ʳᵉᶜ]+", RegexOptions.Compiled);
     static readonly Regex Spaces = new(@"\s{2,}", RegexOptions.Compiled);

@@ -120,6 +120,8 @@ public class StoresTests
         Assert.Equal("Film", Names.Clean("Film - 2010 - HDR"));
         Assert.Equal("2010", Names.Year("Film - 2010 - HDR"));
         Assert.Equal("4K", Names.Clean("4K"));
+        Assert.Equal("4K UHD - Interstellar", Names.Clean("4K UHD - Interstellar"));
+        Assert.Equal("Film", Names.Clean("Film - HDR - 4K"));
         Assert.Equal("amelie ежик", Names.SearchKey("Amélie ЁЖИК"));
         Assert.Equal(Names.SearchKey("й"), Names.SearchKey("и\u0306"));
     }
