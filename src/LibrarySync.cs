@@ -65,7 +65,7 @@ public sealed class LibrarySync
             while (rounds++ < 20)
             {
                 var pending = store.Outbox(library, 500);
-                var body = auth()!;
+                if (auth() is not { } body) return null;
                 body["libraryKey"] = key;
                 body["since"] = since;
                 body["changes"] = new JsonArray(pending.Select(LibraryWire.Change).ToArray());

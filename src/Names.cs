@@ -69,8 +69,8 @@ public static class Names
             // Последний маркерованный сегмент несёт тег и у двойной разметки
             // «ᴬⱽᴼ | EN | › HDRip-AVC › RU · Советский».
             var raw = m.Value.Trim().Trim(TagTrim);
-            // For "| RU | EN |" only the text after the last bar is kept, giving "EN".
-            var cut = raw.LastIndexOfAny(new[] { '|', '┃' });
+            // For "| RU || EN |" or "[RU] [EN]" only the text after the last marker is kept, giving "EN".
+            var cut = raw.LastIndexOfAny(new[] { '|', '┃', '[', ']' });
             if (cut >= 0) raw = raw[(cut + 1)..];
             raw = raw.Trim(TagTrim);
             tag = raw.Length == 0 ? null : raw;
