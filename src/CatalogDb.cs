@@ -152,13 +152,13 @@ public sealed class CatalogDb : IDisposable
 			item.Parameters["$id"].Value = x.Id;
 			item.Parameters["$name"].Value = x.Name;
 			item.Parameters["$search"].Value = Names.SearchKey(Names.Clean(x.Name));
-			item.Parameters["$image"].Value = Du(x.Image);
-			item.Parameters["$ext"].Value = Du(x.Ext);
+			item.Parameters["$image"].Value = DbValue(x.Image);
+			item.Parameters["$ext"].Value = DbValue(x.Ext);
 			item.Parameters["$cats"].Value = x.CategoryIds;
 			item.Parameters["$archive"].Value = x.HasArchive ? 1 : 0;
-			item.Parameters["$rating"].Value = Du(x.Rating);
-			item.Parameters["$year"].Value = Du(x.Year);
-			item.Parameters["$url"].Value = Du(url);
+			item.Parameters["$rating"].Value = DbValue(x.Rating);
+			item.Parameters["$year"].Value = DbValue(x.Year);
+			item.Parameters["$url"].Value = DbValue(url);
 			// pos is the running stream index, so Page and the tie-break in Newest follow feed
 			// order. For example, the third title has pos 2 in items and pos 2 in each of its
 			// item_cats rows.
@@ -400,5 +400,5 @@ public sealed class CatalogDb : IDisposable
 	/// A null turns into DBNull.Value, because a parameter value of null is not accepted as SQL
 	/// NULL.
 	/// </summary>
-	internal static object Du(object v) => v ?? DBNull.Value;
+	internal static object DbValue(object v) => v ?? DBNull.Value;
 }

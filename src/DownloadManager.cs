@@ -64,7 +64,7 @@ public sealed partial class DownloadManager
     private string? runningId;
     private Task? worker;
     private int holds;
-    private long lastSave;
+    private long lastTick;
 
     public string Folder { get; }
 
@@ -331,8 +331,8 @@ public sealed partial class DownloadManager
         // Progress ticks are throttled to one Changed every 250 ms; a fetch reporting every few
         // kilobytes would otherwise flood the UI.
         var now = Environment.TickCount64;
-        if (now - Interlocked.Read(ref lastSave) < 250) return;
-        Interlocked.Exchange(ref lastSave, now);
+        if (now - Interlocked.Read(ref lastTick) < 250) return;
+        Interlocked.Exchange(ref lastTick, now);
         Changed?.Invoke();
     }
 

@@ -84,9 +84,9 @@ public sealed class HomeFeed(CatalogDb catalog, LibraryStore library)
         // never recommended.
         var skip = new HashSet<long>(alsoSkip.Concat(seen).Concat(taste.Select(t => t.Id)));
         // Other copies of a seed title, matched by title and year, are skipped too.
-        var trackSkip = seedRows.Values.Select(TitleKey).Where(k => k.Length > 0).ToHashSet();
+        var titleSkip = seedRows.Values.Select(TitleKey).Where(k => k.Length > 0).ToHashSet();
         var picked = HomeRanking.Recommend(pool.Select(i => Candidate(i, c.PreferredLang)),
-                                           profile, skip, limit, 5, trackSkip)
+                                           profile, skip, limit, 5, titleSkip)
             .Select(id => rows[id]).ToList();
         // The fallback drops only alsoSkip, not seen titles.
         return picked.Count > 0 ? picked

@@ -414,7 +414,7 @@ public static class PlaylistWire
 				var url = (LicenceClient.Str(p, "url") ?? "").Trim();
 				// An m3u URL that carries Xtream credentials is adopted as an Xtream account.
 				if (XtreamClient.CredentialsFromM3U(url) is { } c)
-					return Xtream(c.Item1, c.Item2, c.Item3);
+					return Xtream(c.Server, c.Username, c.Password);
 				return new Account { Name = name, Kind = AccountKind.M3U, Server = url, RemoteId = remoteId };
 		}
 		return null;

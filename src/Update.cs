@@ -28,14 +28,14 @@ public sealed record UpdateManifest(
             || Str(c, "platform") is { } p && p != Platform) return null;
         // A missing or non-integer exp rejects the manifest. So does reaching the exact expiry
         // second.
-        if (Not(c, "exp") is not { } exp || now.ToUnixTimeSeconds() >= exp) return null;
+        if (Num(c, "exp") is not { } exp || now.ToUnixTimeSeconds() >= exp) return null;
         // Every field is required with its type. url must be absolute https, sha256 must be 64 hex
         // chars, and size must be positive. Any miss rejects the whole manifest.
-        if (Str(c, "latest") is { } latest && Not(c, "latestCode") is { } lc
-            && Str(c, "minimum") is { } minimum && Not(c, "minimumCode") is { } mc
+        if (Str(c, "latest") is { } latest && Num(c, "latestCode") is { } lc
+            && Str(c, "minimum") is { } minimum && Num(c, "minimumCode") is { } mc
             && Str(c, "url") is { } u && Uri.TryCreate(u, UriKind.Absolute, out var url) && url.Scheme == Uri.UriSchemeHttps
             && Str(c, "sha256") is { } sha && sha.Length == 64 && sha.All(Uri.IsHexDigit)
-            && Not(c, "size") is { } size && size > 0)
+            && Num(c, "size") is { } size && size > 0)
         {
             // notes is an object of language → text; copy it all, callers pick
             var notes = new Dictionary<string, string>();
@@ -57,7 +57,7 @@ public sealed record UpdateManifest(
     /// <summary>
     /// Only JSON numbers that fit in a long. Fractions and strings give null.
     /// </summary>
-    private static long? Not(JsonElement c, string k)
+    private static long? Num(JsonElement c, string k)
         => Json.Prop(c, k) is { ValueKind: JsonValueKind.Number } v && v.TryGetInt64(out var n) ? n : null;
 
     /// `notes[lang]` → English → empty.
