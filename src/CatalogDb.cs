@@ -229,7 +229,7 @@ public sealed class CatalogDb : IDisposable
 	/// <summary>Most recently added titles across the whole catalog (or one category), newest first.
 	/// Ties keep catalog order, so a feed without its own date simply follows the API's order.</summary>
 	public List<CatalogItem> Newest(Guid account, CatalogSection section, int limit) => Query(
-		"SELECT i.id, i.name, i.image, i.ext, i.cats, i.archive, i.rating, i.year, i.added FROM items i WHERE i.account=$a AND i.section=$s ORDER BY i.added DESC, i.pos LIMIT $l",
+		$"SELECT {Columns} FROM items i WHERE i.account=$a AND i.section=$s ORDER BY i.added DESC, i.pos LIMIT $l",
 		("$a", account.ToString()), ("$s", section.Key()), ("$l", limit));
 
 	public List<CatalogItem> NewestInLanguages(Guid account, CatalogSection section, IReadOnlyList<string> langs, int limit)
@@ -245,7 +245,7 @@ public sealed class CatalogDb : IDisposable
 	}
 
 	public List<CatalogItem> NewestInCategory(Guid account, CatalogSection section, string categoryId, int limit) => Query(
-		"SELECT i.id, i.name, i.image, i.ext, i.cats, i.archive, i.rating, i.year, i.added FROM item_cats k JOIN items i ON i.account=k.account AND i.section=k.section AND i.id=k.id\nWHERE k.account=$a AND k.section=$s AND k.cat=$c ORDER BY i.added DESC, k.pos LIMIT $l",
+		$"SELECT {Columns} FROM item_cats k JOIN items i ON i.account=k.account AND i.section=k.section AND i.id=k.id\nWHERE k.account=$a AND k.section=$s AND k.cat=$c ORDER BY i.added DESC, k.pos LIMIT $l",
 		("$a", account.ToString()), ("$s", section.Key()), ("$c", categoryId), ("$l", limit));
 
 	public List<CatalogItem> ByIds(Guid account, CatalogSection section, IEnumerable<long> ids)
@@ -300,7 +300,7 @@ public sealed class CatalogDb : IDisposable
 		// count and show titles the API considers blocked.
 		cmd.CommandText = categoryId == null
 			? $"SELECT {Columns} FROM items i WHERE i.account=$a AND i.section=$s{Filter(cmd, blocked)} ORDER BY i.pos LIMIT $l OFFSET $o"
-			: "SELECT i.id, i.name, i.image, i.ext, i.cats, i.archive, i.rating, i.year, i.added FROM item_cats k JOIN items i ON i.account=k.account AND i.section=k.section AND i.id=k.id\nWHERE k.account=$a AND k.section=$s AND k.cat=$c ORDER BY k.pos LIMIT $l OFFSET $o";
+			: $"SELECT {Columns} FROM item_cats k JOIN items i ON i.account=k.account AND i.section=k.section AND i.id=k.id\nWHERE k.account=$a AND k.section=$s AND k.cat=$c ORDER BY k.pos LIMIT $l OFFSET $o";
 		cmd.Parameters.AddWithValue("$a", account.ToString());
 		cmd.Parameters.AddWithValue("$s", section.Key());
 		if (categoryId != null) cmd.Parameters.AddWithValue("$c", categoryId);

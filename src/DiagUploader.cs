@@ -106,7 +106,7 @@ public static class DiagLog
 {
     static readonly System.Text.RegularExpressions.Regex Stamp = new(@"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3}", System.Text.RegularExpressions.RegexOptions.Compiled);
     public static long ParseStamp(string s) => new DateTimeOffset(
-        DateTime.ParseExact(s, "yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture,
+        DateTime.ParseExact(s, SyriMexLog.TimeFormat, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.AssumeLocal)).ToUnixTimeMilliseconds();
 
     /// <summary>Lines strictly newer than <paramref name="since"/>; rotated log

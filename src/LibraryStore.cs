@@ -300,7 +300,7 @@ CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT);
         using (var cmd = Cmd(db, "SELECT id, added FROM favourites WHERE account=$a AND section='movies' ORDER BY added DESC LIMIT 50",
             ("$a", account)))
         using (var reader = cmd.ExecuteReader())
-            while (reader.Read()) taste.Add(new TasteItem(reader.GetInt64(0), 3, reader.IsDBNull(1) ? 0 : reader.GetInt64(1)));
+            while (reader.Read()) taste.Add(new TasteItem(reader.GetInt64(0), HomeRanking.Favourite, reader.IsDBNull(1) ? 0 : reader.GetInt64(1)));
         var watched = new List<(long Id, long At)>();
         // Many rows are read so that ones without a positive parentId can be skipped while still
         // filling 50 entries.
@@ -320,8 +320,8 @@ CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT);
                     started.Add((p, reader.GetInt64(1)));
         // Weights: favourites 3, watched 2, started 1.5. Resolved holds every watched id, not just
         // the first 50, so finished films are never suggested.
-        taste.AddRange(watched.Take(50).Select(w => new TasteItem(w.Id, 2, w.At)));
-        taste.AddRange(started.Select(p => new TasteItem(p.Id, 1.5, p.At)));
+        taste.AddRange(watched.Take(50).Select(w => new TasteItem(w.Id, HomeRanking.Watched, w.At)));
+        taste.AddRange(started.Select(p => new TasteItem(p.Id, HomeRanking.InProgress, p.At)));
         return (taste, watched.Select(w => w.Id).Concat(started.Select(p => p.Id)).ToHashSet());
     }
 

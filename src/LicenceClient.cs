@@ -58,7 +58,7 @@ public sealed class LicenceClient
 	public static HttpClient DefaultHttp()
 	{
 		var client = new HttpClient { BaseAddress = AppConfig.SiteUrl, Timeout = TimeSpan.FromSeconds(20) };
-		client.DefaultRequestHeaders.UserAgent.ParseAdd("SyriMex/0.2 (Windows)");
+		client.DefaultRequestHeaders.UserAgent.ParseAdd($"SyriMex/{AppConfig.Version} (Windows)");
 		return client;
 	}
 

@@ -28,7 +28,7 @@ public sealed class XtreamClient
         http.Timeout = Timeout.InfiniteTimeSpan;
         // The default User-Agent values are cleared first, so only this one is sent.
         http.DefaultRequestHeaders.UserAgent.Clear();
-        http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SyriMex/0.2 (Windows)");
+        http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"SyriMex/{AppConfig.Version} (Windows)");
         return http;
     }
 
