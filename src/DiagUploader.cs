@@ -62,7 +62,7 @@ public sealed class DiagUploader
         body["crashes"] = new JsonArray(fresh.Select(f =>
         {
             var txt = File.ReadAllText(f.FullName);
-            return (JsonNode)new JsonObject
+            return new JsonObject
             {
                 ["name"] = f.Name,
                 ["text"] = SyriMexLog.Scrub(txt.Length > MaxCrashChars ? txt[..MaxCrashChars] : txt),

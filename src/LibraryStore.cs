@@ -135,8 +135,7 @@ CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT);
         while (reader.Read())
         {
             // Rows with an unknown section key are skipped rather than failing the whole list.
-            var s = SectionFromKey(reader.GetString(0));
-            if (s is { } sec)
+            if (SectionFromKey(reader.GetString(0)) is { } sec)
                 result.Add(new Favourite(library, sec, reader.GetInt64(1), reader.GetString(2),
                     reader.IsDBNull(3) ? null : reader.GetString(3), reader.IsDBNull(4) ? null : reader.GetString(4),
                     !reader.IsDBNull(5) && reader.GetInt64(5) != 0,
@@ -281,7 +280,7 @@ CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT);
         var series = LicenceClient.Str(meta, "section") == "series";
         // What the catalogue knew, as far as this app can rebuild it, gives
         // the replay its fallback title and its image.
-        var item = (meta["item"] as JsonObject) is { } card && LicenceClient.Num(card["id"]) is { } cid
+        var item = meta["item"] is JsonObject card && LicenceClient.Num(card["id"]) is { } cid
             ? new CatalogItem(cid, LicenceClient.Str(card, "name") ?? "", LicenceClient.Str(card, "image"), LicenceClient.Str(card, "ext"), "", false, null, null, 0)
             : null;
         var info = new PlayInfo(series ? CatalogSection.Series : CatalogSection.Movies,

@@ -78,7 +78,7 @@ public static class LibraryWire
         => new Favourite(library, section, id,
             LicenceClient.Str(o, "name") ?? $"#{id}", WebUrl(LicenceClient.Str(o, "image")),
             NonEmpty(LicenceClient.Str(o, "ext")),
-            LicenceClient.Bool(o, "hasArchive"), (int)(LicenceClient.Int(o, "archiveDays") ?? 0));
+            LicenceClient.Bool(o, "hasArchive"), LicenceClient.Int(o, "archiveDays") ?? 0);
 
     /// <summary>
     /// Returns null for any target other than a movie or an episode, so those produce no progress
@@ -150,7 +150,7 @@ public static class LibraryWire
         var meta = new JsonObject
         {
             ["section"] = LicenceClient.Str(o, "section") == "series" ? "series" : "vod",
-            ["target"] = (JsonObject)t.DeepClone(),
+            ["target"] = t.DeepClone(),
             ["title"] = LicenceClient.Str(o, "title") ?? "",
         };
         // The item is kept only when its id is a plain value; its image is removed unless it is an

@@ -158,12 +158,12 @@ public sealed class XtreamClient
             foreach (var kv in map.EnumerateObject())
                 if (int.TryParse(kv.Name, out var season))
                     foreach (var e in Json.Objects(kv.Value))
-                        AddEpisode(season, e, ref bySeason);
+                        AddEpisode(season, e, bySeason);
         }
         else if (Json.Prop(root, "episodes") is { ValueKind: JsonValueKind.Array } list)
         {
             foreach (var e in Json.Objects(list))
-                AddEpisode(int.TryParse(Json.Str(Json.Prop(e, "season")), out var season) ? season : 1, e, ref bySeason);
+                AddEpisode(int.TryParse(Json.Str(Json.Prop(e, "season")), out var season) ? season : 1, e, bySeason);
         }
 
         // Episodes without an episode_num get 0 and sort first. OrderBy is stable, so ties keep
@@ -175,7 +175,7 @@ public sealed class XtreamClient
     }
 
     /// <summary>One episode out of an "episodes" item — the shared tail of the two shapes.</summary>
-    private static void AddEpisode(int season, JsonElement e, ref SortedDictionary<int, List<Episode>> bySeason)
+    private static void AddEpisode(int season, JsonElement e, SortedDictionary<int, List<Episode>> bySeason)
     {
         // Episodes are identified by id as text; one without an id is dropped.
         if (Json.Str(Json.Prop(e, "id")) is not { } eid) return;   // a thing without an id is not an episode
